@@ -26,8 +26,8 @@ namespace Melvato.Metwin
             NetworkCredential nc = new NetworkCredential(
                 "PROXY_USER", "PROXY_PASSWORD");
             CredentialCache cc = new CredentialCache();
-            cc.Add(u, "NTLM", CredentialCache.DefaultNetworkCredentials);
-            cc.Add(u, "Kerberos", CredentialCache.DefaultNetworkCredentials);
+            try { cc.Add(u, "NTLM", CredentialCache.DefaultNetworkCredentials); } catch (ArgumentException e) { DebugOutput(e); }
+            try { cc.Add(u, "Kerberos", CredentialCache.DefaultNetworkCredentials); } catch (ArgumentException e) { DebugOutput(e); }
             cc.Add(u, "Basic", nc);
             p.Credentials = cc;
 
