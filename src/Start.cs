@@ -103,8 +103,8 @@ namespace Melvato.Metwin
 					XmlNodeList nodeSettings = node.ChildNodes;
 					foreach (XmlNode nodeSetting in nodeSettings) 
 					{
-						string key = nodeSetting.Attributes.GetNamedItem("key").Value;
-						string value = nodeSetting.Attributes.GetNamedItem("value").Value;
+						string key = nodeSetting.Attributes?.GetNamedItem("key")?.Value;
+						string value = nodeSetting.Attributes?.GetNamedItem("value")?.Value;
 						if ((key == null || key.Length == 0) || (value == null || value.Length == 0)) { continue; }
 						if (key.ToLower() == "serverconfig") { configFileName = value; }
 						else
@@ -164,8 +164,8 @@ namespace Melvato.Metwin
 					XmlNodeList nodeSettings = node.ChildNodes;
 					foreach (XmlNode nodeSetting in nodeSettings) 
 					{
-						string key = nodeSetting.Attributes.GetNamedItem("key").Value;
-						string value = nodeSetting.Attributes.GetNamedItem("value").Value;
+						string key = nodeSetting.Attributes?.GetNamedItem("key")?.Value;
+						string value = nodeSetting.Attributes?.GetNamedItem("value")?.Value;
 						if ((key == null || key.Length == 0) || (value == null || value.Length == 0)) { continue; }
 						if (key.ToLower() == "runapp")
 						{
@@ -252,8 +252,8 @@ namespace Melvato.Metwin
 					XmlNodeList nodeSettings = node.ChildNodes;
 					foreach (XmlNode nodeSetting in nodeSettings) 
 					{
-						string key = nodeSetting.Attributes.GetNamedItem("key").Value;
-						string value = nodeSetting.Attributes.GetNamedItem("value").Value;
+						string key = nodeSetting.Attributes?.GetNamedItem("key")?.Value;
+						string value = nodeSetting.Attributes?.GetNamedItem("value")?.Value;
 						if ((key == null || key.Length == 0) || (value == null || value.Length == 0)) { continue; }
 						if (key.ToLower() == "exename") { exeName = value; }
 					}

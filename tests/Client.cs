@@ -25,6 +25,8 @@ sealed class Client : IDisposable
     public string Log => Path.Combine(Folder, "Metwin", "Metwin.log");
     public readonly Dictionary<string, string> Settings = new Dictionary<string, string>();
     public readonly Dictionary<string, string[]> WindowsAt = new Dictionary<string, string[]>();
+    // Written into appSettings before the settings: comments and entries with no key or value.
+    public string Unkeyed = "";
 
     public Client()
     {
@@ -73,7 +75,7 @@ sealed class Client : IDisposable
     public Process Run(params string[] args)
     {
         File.WriteAllText(Path.Combine(Folder, "MetwinStart.exe.config"),
-            "<configuration><appSettings>" +
+            "<configuration><appSettings>" + Unkeyed +
             string.Concat(Settings.Select(s => $"<add key=\"{s.Key}\" value=\"{s.Value}\" />")) +
             "</appSettings></configuration>");
         var info = new ProcessStartInfo("mono") { WorkingDirectory = Folder };

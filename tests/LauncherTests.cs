@@ -16,6 +16,16 @@ public class LauncherTests
     }
 
     [Fact]
+    public void CommentsAndEntriesWithoutKeyInTheSettingsAreSkipped()
+    {
+        using var client = new Client();
+        client.Unkeyed = "<!-- update server --><clear />";
+        client.Run();
+        Client.WaitFor(() => File.Exists(client.Log), "Metwin.log");
+        Assert.Contains("Schritt 2/2", client.WindowsAt["/Metwin.zip"]);
+    }
+
+    [Fact]
     public void LaterStartUpdatesSilentlyAndStartsTheApplication()
     {
         using var client = new Client();
