@@ -329,11 +329,20 @@ namespace Melvato.Metwin
 			Random random = new Random();
 			string tempFilePath = filePath + random.Next(10000) + ".tmp";
 			FileStream stream = File.Open(tempFilePath, FileMode.Create, FileAccess.ReadWrite);
-			n = responseStream.Read(bytes, 0, size);
-			while (n > 0)
+			try
 			{
-				stream.Write(bytes, 0, n);
 				n = responseStream.Read(bytes, 0, size);
+				while (n > 0)
+				{
+					stream.Write(bytes, 0, n);
+					n = responseStream.Read(bytes, 0, size);
+				}
+			}
+			catch
+			{
+				stream.Close();
+				File.Delete(tempFilePath);
+				throw;
 			}
 			stream.Close();
 			if (File.Exists(filePath)) File.Delete(filePath);
