@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Windows.Forms;
 using System.IO;
 using System.Reflection;
-using System.Runtime;
 using RunApp2;
 using System.Xml;
 
@@ -21,7 +20,7 @@ namespace Melvato.Metwin
 		[STAThread]
         static void Main(string[] args)
         {
-            System.Net.IWebProxy p = WebRequest.DefaultWebProxy;
+            IWebProxy p = WebRequest.DefaultWebProxy;
             Uri u = p.GetProxy(new Uri("http://www.company.example/"));
             NetworkCredential nc = new NetworkCredential(
                 "PROXY_USER", "PROXY_PASSWORD");
@@ -397,14 +396,14 @@ namespace Melvato.Metwin
 			Debug.WriteLine(url, "okay");
 		}
 		
-		[System.Diagnostics.Conditional ("DEBUG")]
+		[Conditional ("DEBUG")]
 		private static void DebugShow(Exception e)
 		{
-			MessageBox.Show(e.Message + System.Environment.NewLine + 
+			MessageBox.Show(e.Message + Environment.NewLine + 
 				e.StackTrace, e.GetType().FullName);
 		}
 			
-		[System.Diagnostics.Conditional ("DEBUG")]
+		[Conditional ("DEBUG")]
 		private static void DebugOutput(Exception e)
 		{
 			Debug.WriteLine(e.Message, e.GetType().FullName);
