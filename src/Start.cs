@@ -99,8 +99,7 @@ namespace Melvato.Metwin
 					Debug.WriteLine(ConfigFileName, "FileName");
 					doc.Load(ConfigFileName);
 					XmlNode node = doc.SelectSingleNode("//appSettings");
-					XmlNodeList nodeSettings = node.ChildNodes;
-					foreach (XmlNode nodeSetting in nodeSettings) 
+					foreach (XmlNode nodeSetting in node.ChildNodes) 
 					{
 						string key = nodeSetting.Attributes?.GetNamedItem("key")?.Value;
 						string value = nodeSetting.Attributes?.GetNamedItem("value")?.Value;
@@ -118,8 +117,7 @@ namespace Melvato.Metwin
 				}
 				if (configFileName != "")
 				{
-					AppDomain domain = System.AppDomain.CurrentDomain;
-					domain.SetData("APP_CONFIG_FILE",configFileName);
+					AppDomain.CurrentDomain.SetData("APP_CONFIG_FILE",configFileName);
 				}
 				if (silent)
 				{
@@ -160,8 +158,7 @@ namespace Melvato.Metwin
 					Debug.WriteLine(myConfigFile, "FileName");
 					doc.Load(myConfigFile);
 					XmlNode node = doc.SelectSingleNode("//appSettings");
-					XmlNodeList nodeSettings = node.ChildNodes;
-					foreach (XmlNode nodeSetting in nodeSettings) 
+					foreach (XmlNode nodeSetting in node.ChildNodes) 
 					{
 						string key = nodeSetting.Attributes?.GetNamedItem("key")?.Value;
 						string value = nodeSetting.Attributes?.GetNamedItem("value")?.Value;
@@ -248,8 +245,7 @@ namespace Melvato.Metwin
 					Debug.WriteLine(ConfigFileName, "FileName");
 					configDoc.Load(ConfigFileName);
 					XmlNode node = configDoc.SelectSingleNode("//appSettings");
-					XmlNodeList nodeSettings = node.ChildNodes;
-					foreach (XmlNode nodeSetting in nodeSettings) 
+					foreach (XmlNode nodeSetting in node.ChildNodes) 
 					{
 						string key = nodeSetting.Attributes?.GetNamedItem("key")?.Value;
 						string value = nodeSetting.Attributes?.GetNamedItem("value")?.Value;
@@ -325,8 +321,7 @@ namespace Melvato.Metwin
 			const int size = 4096;
 			byte[] bytes = new byte[size];
 			int n;
-			Random random = new Random();
-			string tempFilePath = filePath + random.Next(10000) + ".tmp";
+			string tempFilePath = filePath + new Random().Next(10000) + ".tmp";
 			FileStream stream = File.Open(tempFilePath, FileMode.Create, FileAccess.ReadWrite);
 			try
 			{
@@ -369,8 +364,7 @@ namespace Melvato.Metwin
 					DebugOutput(e);
 					throw;
 				}
-				HttpWebResponse r = (HttpWebResponse) e.Response;
-				Debug.WriteLine(r.StatusDescription, "failed");
+				Debug.WriteLine(((HttpWebResponse) e.Response).StatusDescription, "failed");
 				DebugOutput(e);
 				e.Response.Close();
 				Debug.WriteLine(url, "failed");
