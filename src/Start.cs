@@ -89,7 +89,7 @@ namespace Melvato.Metwin
 					form1.Show();
 					form1.InfoText("Schritt 2/2");
 				}
-				string configFileName = "";
+				string serverConfigFile = "";
 				string Regkey = "";
 				string runApp = "";
 				XmlDocument doc = new XmlDocument();
@@ -104,7 +104,7 @@ namespace Melvato.Metwin
 						string key = nodeSetting.Attributes?.GetNamedItem("key")?.Value;
 						string value = nodeSetting.Attributes?.GetNamedItem("value")?.Value;
 						if ((key == null || key.Length == 0) || (value == null || value.Length == 0)) { continue; }
-						if (key.ToLower() == "serverconfig") { configFileName = value; }
+						if (key.ToLower() == "serverconfig") { serverConfigFile = value; }
 						else
 							if (key.ToLower() == "regkey") { Regkey = value; }
 						else
@@ -115,9 +115,9 @@ namespace Melvato.Metwin
 				{
 					DebugOutput(e);
 				}
-				if (configFileName != "")
+				if (serverConfigFile != "")
 				{
-					AppDomain.CurrentDomain.SetData("APP_CONFIG_FILE",configFileName);
+					AppDomain.CurrentDomain.SetData("APP_CONFIG_FILE",serverConfigFile);
 				}
 				if (silent)
 				{
