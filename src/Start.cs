@@ -219,10 +219,10 @@ namespace Melvato.Metwin
 						XmlNode node = doc.SelectSingleNode("Config");
 						if (node != null)
 						{
-							XmlNode node2 = node.SelectSingleNode("AppFolderName");
-							if (node2 != null)
+							XmlNode appFolderNode = node.SelectSingleNode("AppFolderName");
+							if (appFolderNode != null)
 							{
-								localLinkPath = node2.InnerText;
+								localLinkPath = appFolderNode.InnerText;
 							}
 						}
 					}
